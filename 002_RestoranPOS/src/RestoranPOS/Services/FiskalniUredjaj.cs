@@ -1,0 +1,11 @@
+using RestoranPOS.Models;
+
+namespace RestoranPOS.Services;
+
+public enum StatusLicence
+{
+    Ok,
+    UskoroIstice,
+    IsteklaMeko,
+    IsteklaTvrdo
+}

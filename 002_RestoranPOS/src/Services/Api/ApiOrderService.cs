@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RestoranPOS.Models;
+using RestoranPOS.Repositories;
+namespace RestoranPOS.Services.Api;
+
+public static class ApiOrderService
+{
+    /// <summary>
+    /// Prima račun od mobilne aplikacije i odmah ga zaključi:
+    ///   - mapira sifre artikala u lokalni MenuItem (po Code, pa po imenu kao fallback),
+    ///   - automatski napravi stol "Mobilni-{StolId}" ako ne postoji,
+    ///   - otvori narudžbu, doda stavke i naplati je (OrderRepository.PayAndClose),
+    ///   - shows order in desktop KitchenWindow kao i desktop order.
+    /// </summary>
+    public static ApiRacunResponse CreateAndPay(ApiRacunRequest req)
+    {
+        string stolNaziv = string.IsNullOrWhiteSpace(req.StolNaziv) ? $"Mobilni-{req.StolId}" : req.StolNaziv.Trim();
+
+        var postojeci = TableRepository.GetAll(false).FirstOrDefault(t =>
+            string.Equals(t.Name, stolNaziv, StringComparison.OrdinalIgnoreCase));
+        int stolDbId = postojeci?.TableId ?? TableRepository.Add(new RestaurantTable { Name = stolNaziv, Capacity = 4 });
+
+        var menu = MenuItemRepository.GetAll();
+
+        // Prvi prolaz: sve stavke se mapiraju prije bilo kakve promjene u bazi,
+        // da nepoznat artikal ne ostavi otvorenu djelimičnu narudžbu.
+        var mapirano = new List<(MenuItem mi, int qty)>();
+        var nepoznato = new List<string>();
+        foreach (var s in req.Stavke)
+        {
+            var mi = menu.FirstOrDefault(m =>
+                         !string.IsNullOrWhiteSpace(m.Code) &&
+                         string.Equals(m.Code, s.Sifra, StringComparison.OrdinalIgnoreCase))
+                  ?? menu.FirstOrDefault(m => string.Equals(m.Name, s.Naziv, StringComparison.OrdinalIgnoreCase));
+
+            if (mi is null) { nepoznato.Add(string.IsNullOrWhiteSpace(s.Sifra) ? s.Naziv : s.Sifra); continue; }
+            int qty = (int)Math.Max(1, Math.Round(s.Kolicina, MidpointRounding.AwayFromZero));
+            mapirano.Add((mi, qty));
+        }
+
+        if (nepoznato.Count > 0)
+            return new ApiRacunResponse { Uspjeh = false, Poruka = "Artikal(i) nisu nađeni u RestoranPOS šifarniku (provjeri sinhronizaciju): " + string.Join(", ", nepoznato) };
+
+        int orderId = OrderRepository.OpenOrder(stolDbId);
+        var orderItems = new List<OrderItem>();
+        foreach (var (mi, qty) in mapirano)
+        {
+            OrderRepository.AddItem(orderId, mi.MenuItemId, qty, mi.SellingPrice);
+            orderItems.Add(new OrderItem
+            {
+                MenuItemId = mi.MenuItemId, MenuItemName = mi.Name,
+                Quantity = qty, UnitPrice = mi.SellingPrice
+            });
+        }
+
+        // Prikaži stavke na desktop KitchenWindow-u (kao da je konobar poslao narudžbu)
+        KitchenPrintService.SendToKitchen(stolNaziv, "Mobilna narudžba", orderItems, false);
+
+        string nacin = req.Nacin switch { "Kartica" => "Kartica", "Virman" => "Virman", _ => "Gotovina" };
+        (bool ok, string fiskalniBroj, string fiskalnaGreska) = OrderRepository.PayAndClose(orderId, nacin);
+
+        return new ApiRacunResponse
+        {
+            Uspjeh = true,
+            Poruka = ok ? "Račun primljen i naplaćen." : "Račun primljen i naplaćen, ali fiskalizacija nije uspjela: " + fiskalnaGreska,
+            OrderId = orderId,
+            FiskalniBroj = fiskalniBroj
+        };
+    }
+}
