@@ -15,7 +15,7 @@ public static class ErpArticleImport
     {
         if (string.IsNullOrWhiteSpace(code) || string.IsNullOrWhiteSpace(name) || mpPrice <= 0) return false;
 
-        var ingredients = IngredientRepository.GetAll(search: null);
+        var ingredients = IngredientRepository.GetAll(null, null);
         var ing = ingredients.FirstOrDefault(i => !string.IsNullOrWhiteSpace(i.Code)
             && i.Code!.Trim().Equals(code.Trim(), StringComparison.OrdinalIgnoreCase));
 

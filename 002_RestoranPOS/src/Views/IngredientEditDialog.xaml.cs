@@ -35,7 +35,7 @@ public partial class IngredientEditDialog : Window
 
     private void LoadVatRates(Ingredient ingredient)
     {
-        var rates = VatRateRepository.GetAll(includeInactive: false);
+        var rates = VatRateRepository.GetAll(activeOnly: true);
         VatRateBox.ItemsSource = rates;
         var current = ingredient.VatRateId.HasValue
             ? rates.Find(r => r.VatRateId == ingredient.VatRateId.Value)

@@ -24,7 +24,7 @@ public partial class IngredientsView : UserControl
 
     private void LoadVatRates()
     {
-        var rates = VatRateRepository.GetAll(includeInactive: true);
+        var rates = VatRateRepository.GetAll(activeOnly: false);
         VatRateBox.ItemsSource = rates;
         if (rates.Count > 0) VatRateBox.SelectedIndex = 0;
     }

@@ -13,6 +13,13 @@ namespace RestoranPOS.Repositories
         public List<SyncSaleLine> Lines { get; set; } = new List<SyncSaleLine>();
     }
 
+    public class SyncSaleLine
+    {
+        public string Code { get; set; } = "";
+        public double Quantity { get; set; }
+        public double UnitPrice { get; set; }
+    }
+
     /// <summary>
     /// Sinhronizacija POS → ERP.
     /// Prodaja: Payments.SyncedToErp = 0.  Storniranje prodaje: Payments.StornoSyncedToErp = 0.

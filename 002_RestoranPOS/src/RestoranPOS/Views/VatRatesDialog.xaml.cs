@@ -21,7 +21,7 @@ namespace RestoranPOS.Views
         private void Load()
         {
             int? selId = _editing?.VatRateId;
-            Grid.ItemsSource = VatRateRepository.GetAll(onlyActive: false);
+            Grid.ItemsSource = VatRateRepository.GetAll(activeOnly: false);
             if (selId.HasValue)
                 foreach (var it in Grid.Items)
                     if (it is VatRate v && v.VatRateId == selId.Value)

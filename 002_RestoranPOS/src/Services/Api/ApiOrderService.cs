@@ -43,7 +43,7 @@ public static class ApiOrderService
         if (nepoznato.Count > 0)
             return new ApiRacunResponse { Uspjeh = false, Poruka = "Artikal(i) nisu nađeni u RestoranPOS šifarniku (provjeri sinhronizaciju): " + string.Join(", ", nepoznato) };
 
-        int orderId = OrderRepository.OpenOrder(stolDbId);
+        int orderId = OrderRepository.OpenOrder(stolDbId, null);
         var orderItems = new List<OrderItem>();
         foreach (var (mi, qty) in mapirano)
         {
