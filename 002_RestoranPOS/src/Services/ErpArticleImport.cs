@@ -37,7 +37,6 @@ public static class ErpArticleImport
                 VatRateId = pdvId,
                 MpPrice = mpPrice,
                 AvgPurchasePrice = mpPrice / (1d + pdv / 100d),
-                CurrentStock = stock ?? 0,
             };
             ing.IngredientId = IngredientRepository.Add(ing);
         }
@@ -50,8 +49,8 @@ public static class ErpArticleImport
             if (!string.IsNullOrWhiteSpace(barcode)) ing.Barcode = barcode.Trim();
             if (!string.IsNullOrWhiteSpace(unit)) ing.Unit = unit.Trim();
             IngredientRepository.Update(ing);
-            if (stock.HasValue) IngredientRepository.AdjustStock(ing.IngredientId, stock.Value, "Sinhronizacija sa ERP-om");
         }
+        if (stock.HasValue) IngredientRepository.AdjustStock(ing.IngredientId, stock.Value, "Sinhronizacija sa ERP-om");
 
         // Za prodaju mora biti u MenuItems — tab Šank
         var menu = MenuItemRepository.GetAll().FirstOrDefault(m => !string.IsNullOrWhiteSpace(m.Code)

@@ -40,7 +40,7 @@ public partial class IngredientEditDialog : Window
         var current = ingredient.VatRateId.HasValue
             ? rates.Find(r => r.VatRateId == ingredient.VatRateId.Value)
             : null;
-        current ??= VatRateRepository.FindByPercent(ingredient.VatRate);
+        current ??= rates.OrderBy(r => Math.Abs(r.Percent - ingredient.VatRate)).FirstOrDefault();
         VatRateBox.SelectedItem = current ?? (rates.Count > 0 ? rates[0] : null);
     }
 

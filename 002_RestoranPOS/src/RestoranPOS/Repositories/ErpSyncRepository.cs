@@ -56,7 +56,7 @@ namespace RestoranPOS.Repositories
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = @"
-                    SELECT COALESCE(m.Code, CAST(oi.MenuItemId AS TEXT)), oi.Quantity, oi.UnitPrice
+                    SELECT COALESCE(NULLIF(m.Code, ''), CAST(oi.MenuItemId AS TEXT)), oi.Quantity, oi.UnitPrice
                     FROM OrderItems oi
                     JOIN MenuItems m ON m.MenuItemId = oi.MenuItemId
                     WHERE oi.OrderId = $id";
@@ -106,7 +106,7 @@ namespace RestoranPOS.Repositories
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = @"
-                    SELECT COALESCE(m.Code, CAST(oi.MenuItemId AS TEXT)), oi.Quantity, oi.UnitPrice
+                    SELECT COALESCE(NULLIF(m.Code, ''), CAST(oi.MenuItemId AS TEXT)), oi.Quantity, oi.UnitPrice
                     FROM OrderItems oi
                     JOIN MenuItems m ON m.MenuItemId = oi.MenuItemId
                     WHERE oi.OrderId = $id";

@@ -254,6 +254,10 @@ namespace RestoranPOS.Repositories
         /// </summary>
         public static int UpdatePurchase(int purchaseId, Purchase corrected)
         {
+            // Ispravka ne mijenja status plaćanja dobavljaču.
+            var stara = GetAll().FirstOrDefault(p => p.PurchaseId == purchaseId);
+            corrected.Placeno = stara?.Placeno ?? false;
+            corrected.DatumPlacanja = stara?.DatumPlacanja;
             DeletePurchase(purchaseId);
             return SavePurchase(corrected);
         }
@@ -284,8 +288,8 @@ namespace RestoranPOS.Repositories
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.Transaction = tx;
-                    cmd.CommandText = @"INSERT INTO Purchases (SupplierId, InvoiceNumber, Date, TotalAmount, CalcNumber, DocType, Placeno)
-                                         VALUES ($sup, $inv, $date, $total, $calc, $doctype, 0);
+                    cmd.CommandText = @"INSERT INTO Purchases (SupplierId, InvoiceNumber, Date, TotalAmount, CalcNumber, DocType, Placeno, DatumPlacanja)
+                                         VALUES ($sup, $inv, $date, $total, $calc, $doctype, $placeno, $datpl);
                                          SELECT last_insert_rowid();";
                     cmd.Parameters.AddWithValue("$sup", purchase.SupplierId);
                     cmd.Parameters.AddWithValue("$inv", purchase.InvoiceNumber ?? "");
@@ -293,6 +297,8 @@ namespace RestoranPOS.Repositories
                     cmd.Parameters.AddWithValue("$total", total);
                     cmd.Parameters.AddWithValue("$calc", purchase.CalcNumber ?? "");
                     cmd.Parameters.AddWithValue("$doctype", purchase.DocType);
+                    cmd.Parameters.AddWithValue("$placeno", purchase.Placeno ? 1 : 0);
+                    cmd.Parameters.AddWithValue("$datpl", (object?)purchase.DatumPlacanja ?? DBNull.Value);
                     pId = DbEx.ScalarInt(cmd);
                 }
 

@@ -221,7 +221,8 @@ public static class IngredientRepository
         using var tx = conn.BeginTransaction();
         var ing = GetAll().Find(i => i.IngredientId == ingredientId);
         if (ing == null) { tx.Rollback(); return; }
-        if (quantity > ing.CurrentStock) quantity = ing.CurrentStock;
+        if (quantity > ing.CurrentStock) quantity = Math.Max(0, ing.CurrentStock);
+        if (quantity <= 0) { tx.Rollback(); return; }
 
         DeductStock(conn, tx, ingredientId, quantity,
             DateTime.Now.ToString("yyyy-MM-dd"), "Otpis: " + reason, "Otpis");

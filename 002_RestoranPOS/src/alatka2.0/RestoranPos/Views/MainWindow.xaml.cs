@@ -59,7 +59,7 @@ namespace RestoranPOS
         private void RefreshLicenceState()
         {
             var status = LicencaService.Status();
-            bool expired = status == StatusLicence.IsteklaMeko;
+            bool expired = status is StatusLicence.IsteklaMeko or StatusLicence.IsteklaTvrdo;
 
             NavPurchasesBtn.Visibility = expired ? Visibility.Collapsed : Visibility.Visible;
             NavBooksBtn.Visibility = expired ? Visibility.Collapsed : Visibility.Visible;
