@@ -67,20 +67,20 @@ public class MagacinTests : TestBaza
     public void Kartica_artikla_i_knjiga_sanka_za_period_sa_nabavkom_i_prodajom()
     {
         Kalkulacija(Jucer, ("TR001", 24, 1.0, 50));
+        Kalkulacija(Danas, ("TR001", 6, 1.0, 50));
         int orderId = Narudzba("Sto 1", ("TR001", 2));
         OrderRepository.PayAndClose(orderId, "Gotovina");
         int coca = Artikal("TR001").IngredientId;
 
         var (pocetno, promjene) = IngredientRepository.GetArticleCard(coca, Danas, Danas);
         Assert.Equal(24, pocetno, 6);
-        var prodaja = Assert.Single(promjene);
-        Assert.Equal((-2.0, 22.0), (prodaja.SignedQuantity, prodaja.RunningBalance));
+        Assert.Equal(new[] { (6.0, 30.0), (-2.0, 28.0) }, promjene.Select(m => (m.SignedQuantity, m.RunningBalance)));
 
-        var knjiga = ReportRepository.GetDepartmentBook("Šank", Jucer, Danas).Single(l => l.IngredientName == "Coca-Cola 0.25l");
-        Assert.Equal((0.0, 24.0, 2.0, 22.0, 1.0), (knjiga.OpeningStock, knjiga.StockIn, knjiga.StockOut, knjiga.ClosingStock, knjiga.UnitPrice));
-        Assert.DoesNotContain(ReportRepository.GetDepartmentBook("Kuhinja", Jucer, Danas), l => l.IngredientName == "Coca-Cola 0.25l");
-        Assert.Equal(2, ReportRepository.GetSalesByDepartment("Šank", Jucer, Danas).Single().QuantitySold);
-        Assert.Equal(2, IngredientRepository.GetMovements(Jucer, Danas, "Šank").Count);
+        var knjiga = ReportRepository.GetDepartmentBook("Šank", Danas, Danas).Single(l => l.IngredientName == "Coca-Cola 0.25l");
+        Assert.Equal((24.0, 6.0, 2.0, 28.0, 1.0), (knjiga.OpeningStock, knjiga.StockIn, knjiga.StockOut, knjiga.ClosingStock, knjiga.UnitPrice));
+        Assert.DoesNotContain(ReportRepository.GetDepartmentBook("Kuhinja", Danas, Danas), l => l.IngredientName == "Coca-Cola 0.25l");
+        Assert.Equal(2, ReportRepository.GetSalesByDepartment("Šank", Danas, Danas).Single().QuantitySold);
+        Assert.Equal(3, IngredientRepository.GetMovements(Jucer, Danas, "Šank").Count);
     }
 
     [Fact]
