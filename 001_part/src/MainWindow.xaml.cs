@@ -377,7 +377,8 @@ namespace KasaUpdater
                 if (File.Exists(_putanjaExe))
                     File.Move(_putanjaExe, stara);
 
-                File.Move(privremeni, _putanjaExe);
+                try { File.Move(privremeni, _putanjaExe); }
+                catch { if (File.Exists(stara)) File.Move(stara, _putanjaExe, true); throw; } // vrati staru verziju
                 Log($"Zamijenjen exe. Prethodna verzija sačuvana kao {Path.GetFileName(stara)}");
 
                 if (!string.IsNullOrWhiteSpace(_noviUrlDll))
@@ -425,7 +426,8 @@ namespace KasaUpdater
                 var stara = _putanjaDll + ".stara";
                 if (File.Exists(stara)) File.Delete(stara);
                 if (File.Exists(_putanjaDll)) File.Move(_putanjaDll, stara);
-                File.Move(privremeniDll, _putanjaDll);
+                try { File.Move(privremeniDll, _putanjaDll); }
+                catch { if (File.Exists(stara)) File.Move(stara, _putanjaDll, true); throw; } // vrati stari DLL
                 Log($"Zamijenjen DLL. Prethodna verzija sačuvana kao {Path.GetFileName(stara)}");
             }
             catch (Exception ex)
