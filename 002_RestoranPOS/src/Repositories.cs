@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using RestoranPOS.Data;
 using RestoranPOS.Models;
@@ -90,7 +91,7 @@ public static class UserRepository
                                  VALUES ($u, $p, $full, $role, $code);
                                  SELECT last_insert_rowid();";
         cmd.Parameters.AddWithValue("$u", user.Username);
-        cmd.Parameters.AddWithValue("$p", user.Password);
+        cmd.Parameters.AddWithValue("$p", HashPassword(user.Password));
         cmd.Parameters.AddWithValue("$full", user.FullName);
         cmd.Parameters.AddWithValue("$role", user.Role);
         cmd.Parameters.AddWithValue("$code", user.LoginCode ?? "");
@@ -104,7 +105,7 @@ public static class UserRepository
         cmd.CommandText = @"UPDATE Users SET Username=$u, Password=$p, FullName=$full, Role=$role, LoginCode=$code
                                 WHERE UserId=$id";
         cmd.Parameters.AddWithValue("$u", user.Username);
-        cmd.Parameters.AddWithValue("$p", user.Password);
+        cmd.Parameters.AddWithValue("$p", HashPassword(user.Password));
         cmd.Parameters.AddWithValue("$full", user.FullName);
         cmd.Parameters.AddWithValue("$role", user.Role);
         cmd.Parameters.AddWithValue("$code", user.LoginCode ?? "");
@@ -132,7 +133,7 @@ public static class UserRepository
         using var r = cmd.ExecuteReader();
         if (!r.Read()) return null;
         var pwd = DbEx.GetStringSafe(r, 2);
-        if (pwd != password) return null;
+        if (!VerifyPassword(pwd, password)) return null;
         return new User
         {
             UserId = DbEx.GetIntSafe(r, 0),
@@ -164,6 +165,24 @@ public static class UserRepository
             Role = DbEx.GetStringSafe(r, 4),
             LoginCode = DbEx.GetStringSafe(r, 5)
         };
+    }
+
+    // Lozinke se čuvaju kao PBKDF2 hash ("pbkdf2$so$hash"), nikad kao čist tekst.
+    // Već hashirana vrijednost (lozinka neizmijenjena u formi korisnika) ostaje kakva jeste.
+    public static string HashPassword(string password)
+    {
+        if (password.StartsWith("pbkdf2$")) return password;
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+        return "pbkdf2$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
+    }
+
+    private static bool VerifyPassword(string stored, string password)
+    {
+        var parts = stored.Split('$');
+        if (parts.Length != 3 || parts[0] != "pbkdf2") return false;
+        var hash = Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[1]), 100_000, HashAlgorithmName.SHA256, 32);
+        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
     }
 }
 

@@ -82,6 +82,7 @@ namespace RestoranPOS.Data
             }
             RunMigrations(conn);
             SeedIfEmpty(conn);
+            HashPlainPasswords(conn);
         }
 
         private const string SchemaSql = @"
@@ -496,6 +497,26 @@ CREATE TABLE IF NOT EXISTS Payments (
             using var alterCmd = conn.CreateCommand();
             alterCmd.CommandText = $"ALTER TABLE {table} ADD COLUMN {column} {definition}";
             alterCmd.ExecuteNonQuery();
+        }
+
+        // Lozinke početnih korisnika i starijih baza (čist tekst) prelaze u hash.
+        private static void HashPlainPasswords(SqliteConnection conn)
+        {
+            var plain = new List<(long Id, string Password)>();
+            using (var sel = conn.CreateCommand())
+            {
+                sel.CommandText = "SELECT UserId, Password FROM Users WHERE Password NOT LIKE 'pbkdf2$%'";
+                using var r = sel.ExecuteReader();
+                while (r.Read()) plain.Add((DbEx.GetLongSafe(r, 0), DbEx.GetStringSafe(r, 1)));
+            }
+            foreach (var (id, password) in plain)
+            {
+                using var upd = conn.CreateCommand();
+                upd.CommandText = "UPDATE Users SET Password = $p WHERE UserId = $id";
+                upd.Parameters.AddWithValue("$p", Repositories.UserRepository.HashPassword(password));
+                upd.Parameters.AddWithValue("$id", id);
+                upd.ExecuteNonQuery();
+            }
         }
 
         // Standardni šifarnik PDV stopa: dodaje se samo ako je tabela prazna.
