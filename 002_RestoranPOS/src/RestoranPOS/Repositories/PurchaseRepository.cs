@@ -255,11 +255,13 @@ namespace RestoranPOS.Repositories
         public static int UpdatePurchase(int purchaseId, Purchase corrected)
         {
             // Ispravka ne mijenja status plaćanja dobavljaču.
-            var stara = GetAll().FirstOrDefault(p => p.PurchaseId == purchaseId);
+            var stara = GetById(purchaseId);
             corrected.Placeno = stara?.Placeno ?? false;
             corrected.DatumPlacanja = stara?.DatumPlacanja;
+            corrected.RokPlacanja ??= stara?.RokPlacanja;
             DeletePurchase(purchaseId);
-            return SavePurchase(corrected);
+            try { return SavePurchase(corrected); }
+            catch { if (stara != null) SavePurchase(stara); throw; } // nova verzija nije snimljena: vraća se stara
         }
 
         // ===== BROJ KALKULACIJE =====
@@ -268,7 +270,7 @@ namespace RestoranPOS.Repositories
             using (var conn = Database.GetConnection())
             using (var cmd = conn.CreateCommand())
             {
-                cmd.CommandText = "SELECT COUNT(*) FROM Purchases";
+                cmd.CommandText = "SELECT MAX(COUNT(*), COALESCE(MAX(CAST(CalcNumber AS INTEGER)), 0)) FROM Purchases";
                 long count = DbEx.ScalarLong(cmd) + 1;
                 return count.ToString();
             }
@@ -288,8 +290,8 @@ namespace RestoranPOS.Repositories
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.Transaction = tx;
-                    cmd.CommandText = @"INSERT INTO Purchases (SupplierId, InvoiceNumber, Date, TotalAmount, CalcNumber, DocType, Placeno, DatumPlacanja)
-                                         VALUES ($sup, $inv, $date, $total, $calc, $doctype, $placeno, $datpl);
+                    cmd.CommandText = @"INSERT INTO Purchases (SupplierId, InvoiceNumber, Date, TotalAmount, CalcNumber, DocType, Placeno, DatumPlacanja, RokPlacanja)
+                                         VALUES ($sup, $inv, $date, $total, $calc, $doctype, $placeno, $datpl, $rok);
                                          SELECT last_insert_rowid();";
                     cmd.Parameters.AddWithValue("$sup", purchase.SupplierId);
                     cmd.Parameters.AddWithValue("$inv", purchase.InvoiceNumber ?? "");
@@ -299,6 +301,7 @@ namespace RestoranPOS.Repositories
                     cmd.Parameters.AddWithValue("$doctype", purchase.DocType);
                     cmd.Parameters.AddWithValue("$placeno", purchase.Placeno ? 1 : 0);
                     cmd.Parameters.AddWithValue("$datpl", (object?)purchase.DatumPlacanja ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("$rok", (object?)purchase.RokPlacanja ?? DBNull.Value);
                     pId = DbEx.ScalarInt(cmd);
                 }
 
