@@ -81,9 +81,11 @@ public partial class PosWindow : Window
             if (kitchenMode == "KLIKOM" && _order != null && _order.Items.Count > 0)
             {
                 var last = _order.Items.OrderByDescending(i => i.OrderItemId).First();
-                KitchenPrintService.SendToKitchen(_table.Name, CurrentUserName, new List<OrderItem> { last }, false);
+                var errors = KitchenPrintService.SendToKitchen(_table.Name, CurrentUserName, new List<OrderItem> { last }, false);
                 OrderRepository.MarkSentToKitchen(new List<int> { last.OrderItemId });
                 LoadOrder();
+                if (errors.Count > 0 && KitchenPrintService.StampacPodesen)
+                    MessageBox.Show("Poslano, uz greške:\n" + string.Join("\n", errors), "Napomena", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }
@@ -154,8 +156,10 @@ public partial class PosWindow : Window
             var unsent = _order.Items.Where(i => !i.SentToKitchen).ToList();
             if (unsent.Count > 0)
             {
-                KitchenPrintService.SendToKitchen(_table.Name, CurrentUserName, unsent, false);
+                var errors = KitchenPrintService.SendToKitchen(_table.Name, CurrentUserName, unsent, false);
                 OrderRepository.MarkSentToKitchen(unsent.Select(i => i.OrderItemId).ToList());
+                if (errors.Count > 0 && KitchenPrintService.StampacPodesen)
+                    MessageBox.Show("Poslano, uz greške:\n" + string.Join("\n", errors), "Napomena", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

@@ -85,6 +85,10 @@ public static class KitchenPrintService
         }
     }
 
+    // Podešen je bar jedan štampač (kuhinja/šank); bez ijednog naplata ne upozorava na slanje.
+    public static bool StampacPodesen => !string.IsNullOrWhiteSpace(SettingsRepository.Get("stampac_kuhinje", ""))
+        || !string.IsNullOrWhiteSpace(SettingsRepository.Get("stampac_sanka", ""));
+
     // Vraca listu gresaka (prazna = uspjesno)
     public static List<string> SendToKitchen(string tableName, string userName, List<OrderItem> items, bool force = false, string? napomena = null)
     {
@@ -109,12 +113,12 @@ public static class KitchenPrintService
             return errors;
         }
 
-        if (kuhinja.Count > 0 && !string.IsNullOrWhiteSpace(printerKuhinja))
+        if (kuhinja.Count > 0 && saljiKuhinji)
         {
             var (success, error) = PrintTicket(printerKuhinja, "KUHINJA", tableName, userName, kuhinja, napomena);
             if (!success) errors.Add($"Kuhinja: {error}");
         }
-        if (sank.Count > 0 && !string.IsNullOrWhiteSpace(printerSank))
+        if (sank.Count > 0 && saljiSanku)
         {
             var (success, error) = PrintTicket(printerSank, "ŠANK", tableName, userName, sank, napomena);
             if (!success) errors.Add($"Šank: {error}");

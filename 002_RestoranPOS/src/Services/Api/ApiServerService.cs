@@ -283,15 +283,15 @@ public static class ApiServerService
         if (manjak.Count > 0)
             return new ApiRacunResponse { Uspjeh = false, Poruka = "Nema dovoljno na zalihi: " + string.Join("; ", manjak), OrderId = req.OrderId };
 
-        if (SettingsRepository.Get("nacin_slanja_kuhinji", "NAPLATOM") == "NAPLATOM")
-            Posalji(order, false);
+        var greskeKuhinje = SettingsRepository.Get("nacin_slanja_kuhinji", "NAPLATOM") == "NAPLATOM" ? Posalji(order, false) : new();
 
         string nacin = req.NacinPlacanja switch { "Kartica" => "Kartica", "Virman" => "Virman", _ => "Gotovina" };
         var (ok, fiskalniBroj, greska) = OrderRepository.PayAndClose(req.OrderId, nacin);
         return new ApiRacunResponse
         {
             Uspjeh = true, OrderId = req.OrderId, FiskalniBroj = fiskalniBroj,
-            Poruka = ok ? "Račun naplaćen." : "Račun naplaćen, ali fiskalizacija nije uspjela: " + greska
+            Poruka = (ok ? "Račun naplaćen." : "Račun naplaćen, ali fiskalizacija nije uspjela: " + greska)
+                + (greskeKuhinje.Count > 0 && KitchenPrintService.StampacPodesen ? " Kuhinja/šank: " + string.Join("; ", greskeKuhinje) : "")
         };
     }
 }

@@ -205,8 +205,10 @@ public partial class TakeawayWindow : Window
                 string label = OrderType == "Dostava"
                     ? $"DOSTAVA — {CustomerNameBox.Text} ({CustomerPhoneBox.Text})\n{AddressBox.Text} — {DeliveryTimeBox.Text}"
                     : $"PONESI — {CustomerNameBox.Text} ({CustomerPhoneBox.Text})";
-                KitchenPrintService.SendToKitchen(VirtualTableName, MainWindow.CurrentUser?.FullName, unsent, false, label);
+                var errors = KitchenPrintService.SendToKitchen(VirtualTableName, MainWindow.CurrentUser?.FullName, unsent, false, label);
                 OrderRepository.MarkSentToKitchen(unsent.Select(i => i.OrderItemId).ToList());
+                if (errors.Count > 0 && KitchenPrintService.StampacPodesen)
+                    MessageBox.Show("Poslano, uz greške:\n" + string.Join("\n", errors), "Napomena", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
