@@ -26,7 +26,7 @@ public static class ApiOrderService
 
         // Prvi prolaz: sve stavke se mapiraju prije bilo kakve promjene u bazi,
         // da nepoznat artikal ne ostavi otvorenu djelimičnu narudžbu.
-        var mapirano = new List<(MenuItem mi, int qty)>();
+        var mapirano = new List<(MenuItem mi, int qty, double cijena)>();
         var nepoznato = new List<string>();
         foreach (var s in req.Stavke)
         {
@@ -37,7 +37,9 @@ public static class ApiOrderService
 
             if (mi is null) { nepoznato.Add(string.IsNullOrWhiteSpace(s.Sifra) ? s.Naziv : s.Sifra); continue; }
             int qty = (int)Math.Max(1, Math.Round(s.Kolicina, MidpointRounding.AwayFromZero));
-            mapirano.Add((mi, qty));
+            // Popust stavke i popust računa (u %) umanjuju lokalnu cijenu, kao na računu sa telefona.
+            double cijena = Math.Round(mi.SellingPrice * (1 - (double)s.Popust / 100) * (1 - (double)req.PopustProc / 100), 2, MidpointRounding.AwayFromZero);
+            mapirano.Add((mi, qty, cijena));
         }
 
         if (nepoznato.Count > 0)
@@ -45,18 +47,18 @@ public static class ApiOrderService
 
         int orderId = OrderRepository.OpenOrder(stolDbId, null);
         var orderItems = new List<OrderItem>();
-        foreach (var (mi, qty) in mapirano)
+        foreach (var (mi, qty, cijena) in mapirano)
         {
-            OrderRepository.AddItem(orderId, mi.MenuItemId, qty, mi.SellingPrice);
+            OrderRepository.AddItem(orderId, mi.MenuItemId, qty, cijena);
             orderItems.Add(new OrderItem
             {
                 MenuItemId = mi.MenuItemId, MenuItemName = mi.Name,
-                Quantity = qty, UnitPrice = mi.SellingPrice
+                Quantity = qty, UnitPrice = cijena
             });
         }
 
         // Prikaži stavke na desktop KitchenWindow-u (kao da je konobar poslao narudžbu)
-        KitchenPrintService.SendToKitchen(stolNaziv, "Mobilna narudžba", orderItems, false);
+        var greskeKuhinje = KitchenPrintService.SendToKitchen(stolNaziv, "Mobilna narudžba", orderItems, false);
 
         string nacin = req.Nacin switch { "Kartica" => "Kartica", "Virman" => "Virman", _ => "Gotovina" };
         (bool ok, string fiskalniBroj, string fiskalnaGreska) = OrderRepository.PayAndClose(orderId, nacin);
@@ -64,7 +66,8 @@ public static class ApiOrderService
         return new ApiRacunResponse
         {
             Uspjeh = true,
-            Poruka = ok ? "Račun primljen i naplaćen." : "Račun primljen i naplaćen, ali fiskalizacija nije uspjela: " + fiskalnaGreska,
+            Poruka = (ok ? "Račun primljen i naplaćen." : "Račun primljen i naplaćen, ali fiskalizacija nije uspjela: " + fiskalnaGreska)
+                + (greskeKuhinje.Count > 0 && KitchenPrintService.StampacPodesen ? " Kuhinja/šank: " + string.Join("; ", greskeKuhinje) : ""),
             OrderId = orderId,
             FiskalniBroj = fiskalniBroj
         };
