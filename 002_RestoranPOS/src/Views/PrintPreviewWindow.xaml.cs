@@ -15,6 +15,8 @@ public partial class PrintPreviewWindow : Window
     private readonly FlowDocument _document;
     private readonly string _title;
     private string? _tempXpsPath;
+    // Pregled čita stranice iz XPS paketa dok je prozor otvoren — zatvara se tek pri zatvaranju prozora.
+    private XpsDocument? _xps;
 
     public PrintPreviewWindow(FlowDocument document, string title)
     {
@@ -33,12 +35,12 @@ public partial class PrintPreviewWindow : Window
         {
             _tempXpsPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"RestoranPOS_{Guid.NewGuid():N}.xps");
             var clone = CloneDocument(_document);
-            using var xps = new XpsDocument(_tempXpsPath, System.IO.FileAccess.ReadWrite);
-            var writer = XpsDocument.CreateXpsDocumentWriter(xps);
+            _xps = new XpsDocument(_tempXpsPath, System.IO.FileAccess.ReadWrite);
+            var writer = XpsDocument.CreateXpsDocumentWriter(_xps);
             var paginator = ((IDocumentPaginatorSource)clone).DocumentPaginator;
             paginator.PageSize = new Size(clone.PageWidth, clone.PageWidth * 0.7072);
             writer.Write(paginator);
-            Viewer.Document = xps.GetFixedDocumentSequence();
+            Viewer.Document = _xps.GetFixedDocumentSequence();
         }
         catch (Exception ex)
         {
@@ -113,6 +115,7 @@ public partial class PrintPreviewWindow : Window
         try
         {
             Viewer.Document = null;
+            _xps?.Close();
             if (_tempXpsPath != null && System.IO.File.Exists(_tempXpsPath))
                 System.IO.File.Delete(_tempXpsPath);
         }
