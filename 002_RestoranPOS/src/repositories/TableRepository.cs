@@ -147,7 +147,7 @@ public static class ReservationRepository
         cmd.Parameters.AddWithValue("$note", res.Note ?? "");
         int id = DbEx.ScalarInt(cmd);
 
-        TableRepository.SetStatus(res.TableId, "Rezervisan");
+        if (!JeZauzet(res.TableId)) TableRepository.SetStatus(res.TableId, "Rezervisan"); // gosti za stolom ostaju "Zauzet"
         return id;
     }
 
@@ -160,9 +160,13 @@ public static class ReservationRepository
         cmd.Parameters.AddWithValue("$id", reservationId);
         cmd.ExecuteNonQuery();
 
-        if (status == "Zavrsena" || status == "Otkazana")
+        // Zauzet sto ostaje zauzet; sa drugom aktivnom rezervacijom ostaje rezervisan.
+        if ((status == "Zavrsena" || status == "Otkazana") && !JeZauzet(tableId))
         {
-            TableRepository.SetStatus(tableId, "Slobodan");
+            TableRepository.SetStatus(tableId, GetAll().Any(r => r.TableId == tableId && r.Status == "Aktivna") ? "Rezervisan" : "Slobodan");
         }
     }
+
+    private static bool JeZauzet(int tableId)
+        => TableRepository.GetAll(true).Any(t => t.TableId == tableId && t.Status == "Zauzet");
 }

@@ -392,7 +392,9 @@ public static class OrderRepository
             using (var cmd = conn.CreateCommand())
             {
                 cmd.Transaction = tx;
-                cmd.CommandText = "UPDATE RestaurantTables SET Status='Slobodan' WHERE TableId=$id";
+                cmd.CommandText = @"UPDATE RestaurantTables SET Status = CASE WHEN EXISTS
+                    (SELECT 1 FROM Reservations WHERE TableId=$id AND Status='Aktivna') THEN 'Rezervisan' ELSE 'Slobodan' END
+                    WHERE TableId=$id";
                 cmd.Parameters.AddWithValue("$id", tableId);
                 cmd.ExecuteNonQuery();
             }
