@@ -141,7 +141,7 @@ public class TringUredjaj : IFiskalniUredjaj
                 StavkeXml(stavke, vatRate),
                 new XElement("VrstePlacanja",
                     new XElement("VrstaPlacanja",
-                        new XElement("Oznaka", "Gotovina"),
+                        new XElement("Oznaka", payment.Method == "Kartica" ? "Kartica" : "Gotovina"),
                         new XElement("Iznos", payment.Amount.ToString("0.00", Inv)))),
                 new XElement("Napomena", ""),
                 new XElement("BrojRacuna", payment.FiscalNumber)));
