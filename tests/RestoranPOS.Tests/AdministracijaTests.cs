@@ -41,6 +41,19 @@ public class AdministracijaTests : TestBaza
         int druga = ReservationRepository.Add(new Reservation { TableId = sto.TableId, GuestName = "Begić", ReservationTime = "2026-12-31 21:00" });
         ReservationRepository.SetStatus(druga, sto.TableId, "Otkazana");
         Assert.Equal("Slobodan", Sto("Sto 2").Status);
+
+        // Druga aktivna rezervacija drži sto rezervisanim, a gosti za stolom ga drže zauzetim.
+        int treca = ReservationRepository.Add(new Reservation { TableId = sto.TableId, GuestName = "Kovač", ReservationTime = "2026-12-31 22:00" });
+        int cetvrta = ReservationRepository.Add(new Reservation { TableId = sto.TableId, GuestName = "Pašić", ReservationTime = "2026-12-31 23:00" });
+        ReservationRepository.SetStatus(treca, sto.TableId, "Otkazana");
+        Assert.Equal("Rezervisan", Sto("Sto 2").Status);
+        int orderId = Narudzba("Sto 2", ("GP004", 1));
+        ReservationRepository.Add(new Reservation { TableId = sto.TableId, GuestName = "Mujić", ReservationTime = "2027-01-02 20:00" });
+        Assert.Equal("Zauzet", Sto("Sto 2").Status);
+        ReservationRepository.SetStatus(cetvrta, sto.TableId, "Zavrsena");
+        Assert.Equal("Zauzet", Sto("Sto 2").Status);
+        OrderRepository.PayAndClose(orderId, "Gotovina");
+        Assert.Equal("Rezervisan", Sto("Sto 2").Status);
     }
 
     [Fact]

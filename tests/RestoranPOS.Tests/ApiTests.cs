@@ -83,6 +83,10 @@ public class ApiTests : TestBaza, IDisposable
         Assert.False(los.Uspjeh);
         Assert.Contains("X999", los.Poruka);
         Assert.Single(PaymentRepository.GetForPeriod(Danas, Danas));
+
+        // Popust stavke i popust računa (%) se naplaćuju kao na računu sa telefona.
+        var popust = Post<ApiRacunResponse>("api/racun", new { stolId = 7, popustProc = 10, stavke = new[] { new { sifra = "TR001", kolicina = 2, popust = 20 } } });
+        Assert.Equal(2 * 2.5 * 0.8 * 0.9, PaymentRepository.GetByOrderId(popust.OrderId!.Value)!.Amount, 6);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using ErpApiStub;
 using RestoranPOS.Repositories;
 using RestoranPOS.Services;
@@ -23,6 +24,32 @@ public class FiskalErpTests : TestBaza, IDisposable
         return port;
     }
 
+    // Posrednik ispred zamjene za Tring: pamti XML koji uređaj primi, a odgovor je zamjenin.
+    private List<string> TringSaSnimanjem()
+    {
+        int uredjaj = Tring(), posrednik = Tring(pokreni: false);
+        var zahtjevi = new List<string>();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{posrednik}/");
+        listener.Start();
+        _servisi.Add(listener);
+        _ = Task.Run(async () =>
+        {
+            using var http = new HttpClient();
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await listener.GetContextAsync(); } catch { break; }
+                string tijelo = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                lock (zahtjevi) zahtjevi.Add(tijelo);
+                var odgovor = await http.PostAsync($"http://127.0.0.1:{uredjaj}{ctx.Request.Url!.AbsolutePath}", new StringContent(tijelo, Encoding.UTF8, "text/xml"));
+                ctx.Response.OutputStream.Write(await odgovor.Content.ReadAsByteArrayAsync());
+                ctx.Response.Close();
+            }
+        });
+        return zahtjevi;
+    }
+
     private void ErpApi(string kljuc = "demo-kljuc")
     {
         int port = SlobodanPort();
@@ -35,7 +62,7 @@ public class FiskalErpTests : TestBaza, IDisposable
     [Fact]
     public void Naplata_i_storno_na_tring_uredjaju_pamte_fiskalne_brojeve()
     {
-        Tring();
+        var zahtjevi = TringSaSnimanjem();
         int orderId = Narudzba("Sto 1", ("GP001", 1));
 
         var (ok, broj, _) = OrderRepository.PayAndClose(orderId, "Kartica");
@@ -47,6 +74,7 @@ public class FiskalErpTests : TestBaza, IDisposable
         Assert.True(stornoOk);
         Assert.NotEqual(broj, stornoBroj);
         Assert.Equal(stornoBroj, PaymentRepository.GetByOrderId(orderId)!.FiscalStornoNumber);
+        Assert.Contains("<Oznaka>Kartica</Oznaka>", zahtjevi.Last()); // povrat kao original, karticom
     }
 
     [Fact]

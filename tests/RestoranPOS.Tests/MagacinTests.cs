@@ -119,6 +119,27 @@ public class MagacinTests : TestBaza
         var p = PurchaseRepository.GetById(novi)!;
         Assert.Equal((true, Danas, 120.0), (p.Placeno, p.DatumPlacanja, p.TotalAmount));
         Assert.Equal(6, Artikal("M001").CurrentStock, 6);
+
+        // Rok plaćanja se snima i ostaje kroz ispravku (forma ga ne nosi).
+        p.RokPlacanja = "2027-01-15";
+        novi = PurchaseRepository.UpdatePurchase(novi, p);
+        var bezRoka = PurchaseRepository.GetById(novi)!;
+        bezRoka.RokPlacanja = null;
+        novi = PurchaseRepository.UpdatePurchase(novi, bezRoka);
+        Assert.Equal("2027-01-15", PurchaseRepository.GetById(novi)!.RokPlacanja);
+
+        // Ispravka koja ne može da se snimi vraća staru kalkulaciju sa zalihom.
+        var losa = PurchaseRepository.GetById(novi)!;
+        losa.Items[0].IngredientId = 99999;
+        Assert.ThrowsAny<Exception>(() => PurchaseRepository.UpdatePurchase(novi, losa));
+        var stara = PurchaseRepository.GetAll().Single();
+        Assert.Equal(("1", 120.0, "2027-01-15"), (stara.CalcNumber, stara.TotalAmount, stara.RokPlacanja));
+        Assert.Equal(6, Artikal("M001").CurrentStock, 6);
+
+        // Broj nove kalkulacije ne ponavlja postojeći ni kad je neka obrisana.
+        Kalkulacija(Danas, ("M002", 1, 1, 0));
+        PurchaseRepository.DeletePurchase(stara.PurchaseId);
+        Assert.Equal("3", PurchaseRepository.GetNextCalcNumber());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using RestoranPOS.Data;
 using RestoranPOS.Models;
 using RestoranPOS.Repositories;
 
@@ -18,6 +19,20 @@ public class ProdajaTests : TestBaza
         Assert.Equal("konobar1", UserRepository.LoginByCode("4711")?.Username);
         Assert.Null(UserRepository.Login("admin", "pogresna"));
         Assert.Null(UserRepository.LoginByCode(""));
+
+        // Lozinke se ne čuvaju kao čist tekst; izmjena bez nove lozinke je ne mijenja,
+        // a lozinka iz starije baze prelazi u hash pri pokretanju.
+        Assert.DoesNotContain(UserRepository.GetAll(), u => u.Password is "admin123" or "1234");
+        Assert.NotNull(UserRepository.Login("konobar1", "1234"));
+        using (var conn = Database.GetConnection())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "UPDATE Users SET Password = 'stara' WHERE Username = 'konobar1'";
+            cmd.ExecuteNonQuery();
+        }
+        Database.Initialize();
+        Assert.NotEqual("stara", UserRepository.GetAll().First(u => u.Username == "konobar1").Password);
+        Assert.NotNull(UserRepository.Login("konobar1", "stara"));
     }
 
     [Fact]
