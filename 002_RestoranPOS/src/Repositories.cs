@@ -173,17 +173,18 @@ public static class UserRepository
     {
         if (password.StartsWith("pbkdf2$")) return password;
         var salt = RandomNumberGenerator.GetBytes(16);
-        var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
-        return "pbkdf2$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
+        return "pbkdf2$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(Pbkdf2(password, salt));
     }
 
     private static bool VerifyPassword(string stored, string password)
     {
         var parts = stored.Split('$');
         if (parts.Length != 3 || parts[0] != "pbkdf2") return false;
-        var hash = Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[1]), 100_000, HashAlgorithmName.SHA256, 32);
-        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
+        return CryptographicOperations.FixedTimeEquals(Pbkdf2(password, Convert.FromBase64String(parts[1])), Convert.FromBase64String(parts[2]));
     }
+
+    private static byte[] Pbkdf2(string password, byte[] salt)
+        => Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 }
 
 /// <summary>Upravljanje stopama PDV-a koje su dostupne u šifarniku artikala.</summary>
