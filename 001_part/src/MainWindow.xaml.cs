@@ -134,17 +134,17 @@ namespace KasaUpdater
 
             // 1. Lokalna verzija — čita se iz izvršnog fajla, dakle ne može "lagati"
             //    kao što bi to mogao config.txt ili bilo koji tekstualni fajl.
-            System.Version lokalna;
+            Version lokalna;
             try
             {
                 var info = FileVersionInfo.GetVersionInfo(_putanjaExe);
                 Log($"FileVersion iz exe-a: '{info.FileVersion}'   ProductVersion: '{info.ProductVersion}'");
-                lokalna = new System.Version(NormalizujVerziju(info.FileVersion ?? "0.0.0.0"));
+                lokalna = new Version(NormalizujVerziju(info.FileVersion ?? "0.0.0.0"));
             }
             catch (Exception ex)
             {
                 LogGreska("čitanje lokalne verzije", ex);
-                lokalna = new System.Version(0, 0, 0, 0);
+                lokalna = new Version(0, 0, 0, 0);
             }
             Log($"Lokalna verzija: {lokalna}");
 
@@ -264,7 +264,7 @@ namespace KasaUpdater
             var novaVerzijaString = v.ValueKind == JsonValueKind.String ? v.GetString() : v.ToString();
             Log($"Verzija na serveru: '{novaVerzijaString}'");
 
-            if (!System.Version.TryParse(NormalizujVerziju(novaVerzijaString ?? ""), out var novaVerzija))
+            if (!Version.TryParse(NormalizujVerziju(novaVerzijaString ?? ""), out var novaVerzija))
             {
                 Log($"Ne mogu pročitati '{novaVerzijaString}' kao broj verzije (očekujem npr. 8.7 ili 8.7.0.0).");
                 ZavrsiIliCekaj("Neispravan format verzije sa servera.");
@@ -477,8 +477,7 @@ namespace KasaUpdater
             DiagPanel.Visibility = Visibility.Visible;
             if (Height < 500) { Height = 620; Width = 760; WindowStyle = WindowStyle.SingleBorderWindow; }
             BtnPokreni.IsEnabled = File.Exists(_putanjaExe);
-            LogBox.Text = _log.ToString();
-            LogBox.ScrollToEnd();
+            OsvjeziLogBox();
         }
 
         private void Pokreni_Click(object sender, RoutedEventArgs e) => PokreniIZatvori();
