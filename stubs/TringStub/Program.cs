@@ -1,5 +1,5 @@
 // ZAMJENA (stand-in) ZA TRING FISKALNI UREĐAJ — nije pravi uređaj i ništa ne štampa niti fiskalizuje.
-// Napisan samo iz onoga što RestoranPOS (Services/TringService.cs) šalje i čita: HTTP + XML na
+// Napisan samo iz onoga što RestoranPOS (Services/TringUredjaj.cs) šalje i čita: HTTP + XML na
 // 127.0.0.1:PORT (podrazumijevano 8085). Fiskalni brojevi se broje od 1 i pamte samo dok program radi.
 // Pokretanje: dotnet run --project stubs/TringStub -- [port]
 using System.Net;
