@@ -279,7 +279,7 @@ public static class OrderRepository
         return IngredientRepository.ProveriDovoljnostZalihe(totalNeeded);
     }
 
-    public static (bool fiskalOk, string jir, string wspPoruka) PayAndClose(int orderId, string method)
+    public static (bool ok, string? fiskalniBroj, string? greska) PayAndClose(int orderId, string method)
     {
         using var conn = Database.GetConnection();
         using var tx = conn.BeginTransaction();
@@ -297,8 +297,8 @@ public static class OrderRepository
             }
 
             // Sve stavke računa; iznos stavki čiji je ItemType = Trgovačka roba ide u TKM evidenciju prodaje.
-            var uTkmDiovuStavke = new List<(int menuItemId, int quantity)>();
-            double upravoIzdatuProdajuTkmIznos = 0;
+            var stavke = new List<(int menuItemId, int quantity)>();
+            double tkmIznosProdaje = 0;
             using (var cmd = conn.CreateCommand())
             {
                 cmd.Transaction = tx;
@@ -316,16 +316,16 @@ public static class OrderRepository
                     var quantity = DbEx.GetIntSafe(r, 1);
                     var unitPrice = DbEx.GetDoubleSafe(r, 2);
                     var itemType = DbEx.GetStringSafe(r, 3);
-                    uTkmDiovuStavke.Add((menuItemId, quantity));
+                    stavke.Add((menuItemId, quantity));
                     if (itemType == "Trgovacka roba")
-                        upravoIzdatuProdajuTkmIznos += quantity * unitPrice;
+                        tkmIznosProdaje += quantity * unitPrice;
                 }
             }
 
             // Read all (ingredientId, recipeQty) for this order.
             var stavkeZaOtpis = new List<(int menuItemId, int quantity, List<(int ingId, double recipeQty)> recepti)>();
             var totalNeeded = new Dictionary<int, double>();
-            foreach (var (menuItemId, quantity) in uTkmDiovuStavke)
+            foreach (var (menuItemId, quantity) in stavke)
             {
                 var recepti = new List<(int ingId, double recipeQty)>();
                 using (var rCmd = conn.CreateCommand())
@@ -400,7 +400,7 @@ public static class OrderRepository
             }
 
             // Prodaja trgovačke robe → izlaz iz TKM.
-            if (upravoIzdatuProdajuTkmIznos > 0)
+            if (tkmIznosProdaje > 0)
             {
                 TkmRepository.Add(conn, tx, new TkmEntry
                 {
@@ -409,7 +409,7 @@ public static class OrderRepository
                     DocNumber = orderId.ToString(),
                     Description = $"Prodaja trgovačke robe — račun #{orderId}",
                     DebitMp = 0,
-                    CreditMp = upravoIzdatuProdajuTkmIznos,
+                    CreditMp = tkmIznosProdaje,
                     RefType = "Order",
                     RefId = orderId
                 });
@@ -433,7 +433,7 @@ public static class OrderRepository
 
     // Stornira plaćeni račun: sastojci iz recepata se vraćaju na zalihu,
     // a prodaja trgovačke robe se poništava u TKM evidenciji.
-    public static (bool fiskalOk, string jir, string wspPoruka) StornoOrder(int orderId, string? razlog)
+    public static (bool ok, string? fiskalniStorno, string? greska) StornoOrder(int orderId, string? razlog)
     {
         var order = GetById(orderId);
         if (order == null) throw new InvalidOperationException("Račun nije nađen.");
@@ -447,7 +447,7 @@ public static class OrderRepository
         using var tx = conn.BeginTransaction();
         try
         {
-            double upravoPrijavljenaStornoTkmProdajaIznos = 0;
+            double tkmIznosStorna = 0;
             foreach (var item in order.Items)
             {
                 using (var tcmd = conn.CreateCommand())
@@ -456,7 +456,7 @@ public static class OrderRepository
                     tcmd.CommandText = "SELECT COALESCE(ItemType,'GP') FROM MenuItems WHERE MenuItemId=$id";
                     tcmd.Parameters.AddWithValue("$id", item.MenuItemId);
                     if (tcmd.ExecuteScalar()?.ToString() == "Trgovacka roba")
-                        upravoPrijavljenaStornoTkmProdajaIznos += item.Quantity * item.UnitPrice;
+                        tkmIznosStorna += item.Quantity * item.UnitPrice;
                 }
 
                 var recepti = new List<(int ingId, double recipeQty)>();
@@ -483,7 +483,7 @@ public static class OrderRepository
             }
 
             // Storno prodaje trgovačke robe = ulaz u TKM.
-            if (upravoPrijavljenaStornoTkmProdajaIznos > 0)
+            if (tkmIznosStorna > 0)
             {
                 TkmRepository.Add(conn, tx, new TkmEntry
                 {
@@ -491,7 +491,7 @@ public static class OrderRepository
                     DocType = "Storno",
                     DocNumber = orderId.ToString(),
                     Description = $"Storno prodaje trgovačke robe — račun #{orderId}",
-                    DebitMp = upravoPrijavljenaStornoTkmProdajaIznos,
+                    DebitMp = tkmIznosStorna,
                     CreditMp = 0,
                     RefType = "Storno",
                     RefId = orderId
@@ -502,7 +502,7 @@ public static class OrderRepository
             upd.Transaction = tx;
             upd.CommandText = "UPDATE Orders SET Storniran=1, StornoDate=$now, StornoNote=$note WHERE OrderId=$id";
             upd.Parameters.AddWithValue("$now", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            upd.Parameters.AddWithValue("$note", (object?)razlog ?? "");
+            upd.Parameters.AddWithValue("$note", razlog ?? "");
             upd.Parameters.AddWithValue("$id", orderId);
             upd.ExecuteNonQuery();
 

@@ -114,7 +114,7 @@ public static class PaymentRepository
         };
     }
 
-    public static List<(Payment Payment, Order Order, string Method2)> GetForPeriod(
+    public static List<(Payment Payment, Order Order, string WaiterName)> GetForPeriod(
         string dateFrom, string dateTo)
     {
         var results = new List<(Payment, Order, string)>();
@@ -159,7 +159,7 @@ public static class PaymentRepository
                 OrderId      = payment.OrderId,
                 TableId      = DbEx.GetIntSafe(r, 9),
                 TableName    = DbEx.GetStringSafe(r, 10),
-                UserId       = r.IsDBNull(11) ? (int?)null : DbEx.GetIntSafe(r, 11),
+                UserId       = r.IsDBNull(11) ? null : DbEx.GetIntSafe(r, 11),
                 OpenedAt     = DbEx.GetStringSafe(r, 12),
                 ClosedAt     = r.IsDBNull(13) ? null : DbEx.GetStringSafe(r, 13),
                 Status       = DbEx.GetStringSafe(r, 14),
@@ -167,7 +167,7 @@ public static class PaymentRepository
                 Storniran    = DbEx.GetLongSafe(r, 16) == 1,
                 StornoDate   = r.IsDBNull(17) ? null : DbEx.GetStringSafe(r, 17),
                 StornoNote   = r.IsDBNull(18) ? null : DbEx.GetStringSafe(r, 18),
-                KomitentId   = r.IsDBNull(20) ? (int?)null : DbEx.GetIntSafe(r, 20),
+                KomitentId   = r.IsDBNull(20) ? null : DbEx.GetIntSafe(r, 20),
                 KomitentName = r.IsDBNull(21) ? null : DbEx.GetStringSafe(r, 21),
             };
             string waiterName = DbEx.GetStringSafe(r, 19);
@@ -176,7 +176,7 @@ public static class PaymentRepository
         return results;
     }
 
-    public static (bool Success, string? Message, string? FiscalNumber) RetryFiscal(int paymentId)
+    public static (bool Success, string? FiscalNumber, string? Message) RetryFiscal(int paymentId)
     {
         var payment = GetById(paymentId);
         if (payment == null) return (false, null, "Plaćanje nije nađeno.");

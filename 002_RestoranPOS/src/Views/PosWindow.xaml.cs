@@ -163,7 +163,7 @@ public partial class PosWindow : Window
             }
         }
 
-        var (ok, status, error) = OrderRepository.PayAndClose(_order.OrderId, method);
+        var (ok, _, error) = OrderRepository.PayAndClose(_order.OrderId, method);
         if (!ok)
         {
             MessageBox.Show($"⚠ Fiskalizacija NIJE uspjela: {error}{Environment.NewLine}Prodaja je ipak zaključena. Pokušaj ponovo iz Postavki (Podaci firme).",

@@ -83,19 +83,19 @@ namespace RestoranPOS.Views
             var raw = PaymentRepository.GetForPeriod(from, to);
             _receipts = raw.Select(x => new ReceiptRow
             {
-                PaymentId = x.Item1.PaymentId,
-                OrderId = x.Item2.OrderId,
-                PaidAt = x.Item1.PaidAt,
-                TableName = x.Item2.TableName,
-                UserName = x.Item3,
-                Amount = x.Item1.Amount,
-                Method = x.Item1.Method,
-                FiscalNumber = x.Item1.FiscalNumber,
-                FiscalStatus = x.Item1.FiscalStatus,
-                Storniran = x.Item2.Storniran,
-                KomitentId = x.Item2.KomitentId,
-                KomitentName = x.Item2.KomitentName,
-                Uplaceno = x.Item1.Uplaceno
+                PaymentId = x.Payment.PaymentId,
+                OrderId = x.Order.OrderId,
+                PaidAt = x.Payment.PaidAt,
+                TableName = x.Order.TableName,
+                UserName = x.WaiterName,
+                Amount = x.Payment.Amount,
+                Method = x.Payment.Method,
+                FiscalNumber = x.Payment.FiscalNumber,
+                FiscalStatus = x.Payment.FiscalStatus,
+                Storniran = x.Order.Storniran,
+                KomitentId = x.Order.KomitentId,
+                KomitentName = x.Order.KomitentName,
+                Uplaceno = x.Payment.Uplaceno
             }).ToList();
 
             RefreshKomitentFilterList();

@@ -212,9 +212,9 @@ public partial class TakeawayWindow : Window
             }
         }
 
-        var (paid, _, fremail) = OrderRepository.PayAndClose(_orderId.Value, payment);
+        var (paid, _, greska) = OrderRepository.PayAndClose(_orderId.Value, payment);
         if (!paid)
-            MessageBox.Show("⚠ Fiskalizacija NIJE uspjela: " + fremail + Environment.NewLine +
+            MessageBox.Show("⚠ Fiskalizacija NIJE uspjela: " + greska + Environment.NewLine +
                 "Prodaja je ipak zaključena. Pokušaj ponovo iz Postavki (Podaci firme).",
                 "Naplaćeno, ali fiskalizacija nije uspjela", MessageBoxButton.OK, MessageBoxImage.Warning);
         Close();
