@@ -227,7 +227,7 @@ public class RestaurantTable
     public int TableId { get; set; }
     /// <summary>Naziv/broj stola.</summary>
     public string Name { get; set; } = "";
-    /// <summary>Slobodan, Rezerviran ili Zauzet.</summary>
+    /// <summary>Slobodan, Rezervisan ili Zauzet.</summary>
     public string Status { get; set; } = "Slobodan";
     public int Capacity { get; set; }
     public double PosX { get; set; }
@@ -251,7 +251,7 @@ public class Reservation
     public string? Phone { get; set; }
     public int GuestCount { get; set; } = 2;
     public string ReservationTime { get; set; } = "";
-    /// <summary>Aktivna, Realizirana ili Otkazana.</summary>
+    /// <summary>Aktivna, Zavrsena ili Otkazana.</summary>
     public string Status { get; set; } = "Aktivna";
     public string? Note { get; set; }
 }

@@ -93,8 +93,7 @@ namespace RestoranPOS.Repositories
             using var conn = Database.GetConnection();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM Inventories";
-            long n = DbEx.ScalarLong(cmd) + 1L;
-            return n.ToString();
+            return (DbEx.ScalarLong(cmd) + 1).ToString();
         }
 
         /// <summary>Učitava trenutne zalihe kao redove za unos popisa.</summary>

@@ -62,7 +62,7 @@ namespace RestoranPOS.Repositories
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE Purchases SET Placeno=$pl, DatumPlacanja=$datum WHERE PurchaseId=$id";
             cmd.Parameters.AddWithValue("$pl", placeno ? 1 : 0);
-            cmd.Parameters.AddWithValue("$datum", placeno ? (object)DateTime.Now.ToString("yyyy-MM-dd") : (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$datum", placeno ? DateTime.Now.ToString("yyyy-MM-dd") : DBNull.Value);
             cmd.Parameters.AddWithValue("$id", purchaseId);
             cmd.ExecuteNonQuery();
         }
@@ -109,7 +109,7 @@ namespace RestoranPOS.Repositories
                         Code = r.GetStringSafe(10),
                         Barcode = r.GetStringSafe(11),
                         ArticleType = r.GetStringSafe(12),
-                        VatRateId = r.IsDBNull(13) ? (int?)null : r.GetIntSafe(13)
+                        VatRateId = r.IsDBNull(13) ? null : r.GetIntSafe(13)
                     });
                 }
                 return list;
@@ -144,7 +144,7 @@ namespace RestoranPOS.Repositories
                     Date = r.GetStringSafe(5),
                     SupplierName = r.GetStringSafe(6),
                     CalcNumber = r.GetStringSafe(7),
-                    VatRateId = r.IsDBNull(8) ? (int?)null : r.GetIntSafe(8)
+                    VatRateId = r.IsDBNull(8) ? null : r.GetIntSafe(8)
                 };
             }
         }
@@ -195,9 +195,9 @@ namespace RestoranPOS.Repositories
         /// Po brisanju kalkulacije, ažurira cache cijene na zadnju preostalu nabavku za ovaj artikal.
         /// Ako nema više nabavki, cijene se vraćaju na nulu, a PDV na 17%.
         /// </summary>
-        private static void RestoreLastKnownPrices(Microsoft.Data.Sqlite.SqliteConnection conn, Microsoft.Data.Sqlite.SqliteTransaction? tx, int ingredientId)
+        private static void RestoreLastKnownPrices(SqliteConnection conn, SqliteTransaction? tx, int ingredientId)
         {
-            double avgPurchasePrice = 0;
+            double unitPrice = 0;
             double dep = 0;
             double qty = 0;
             double ruc = 0;
@@ -222,28 +222,28 @@ namespace RestoranPOS.Repositories
                 if (r.Read())
                 {
                     found = true;
-                    avgPurchasePrice = r.GetDoubleSafe(0);
+                    unitPrice = r.GetDoubleSafe(0);
                     dep = r.GetDoubleSafe(1);
                     qty = r.GetDoubleSafe(2);
                     ruc = r.GetDoubleSafe(3);
                     vat = r.GetDoubleSafe(4);
                     mp = r.GetDoubleSafe(5);
-                    vatRateId = r.IsDBNull(6) ? (int?)null : r.GetIntSafe(6);
+                    vatRateId = r.IsDBNull(6) ? null : r.GetIntSafe(6);
                 }
             }
 
             double avg = 0;
             if (found && qty > 0)
-                avg = (avgPurchasePrice * qty + dep) / qty;
+                avg = (unitPrice * qty + dep) / qty;
 
             using var upd = conn.CreateCommand();
             upd.Transaction = tx;
             upd.CommandText = @"UPDATE Ingredients SET AvgPurchasePrice=$avg, RucPercent=$ruc, VatRate=$vat, MpPrice=$mp, VatRateId=$vatid
                                 WHERE IngredientId=$id";
             upd.Parameters.AddWithValue("$avg", avg);
-            upd.Parameters.AddWithValue("$ruc", found ? ruc : (double)0);
-            upd.Parameters.AddWithValue("$vat", found ? vat : (double)17);
-            upd.Parameters.AddWithValue("$mp", found ? mp : (double)0);
+            upd.Parameters.AddWithValue("$ruc", found ? ruc : 0);
+            upd.Parameters.AddWithValue("$vat", found ? vat : 17);
+            upd.Parameters.AddWithValue("$mp", found ? mp : 0);
             upd.Parameters.AddWithValue("$vatid", (object?)(found ? vatRateId : null) ?? DBNull.Value);
             upd.Parameters.AddWithValue("$id", ingredientId);
             upd.ExecuteNonQuery();
@@ -271,8 +271,7 @@ namespace RestoranPOS.Repositories
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "SELECT MAX(COUNT(*), COALESCE(MAX(CAST(CalcNumber AS INTEGER)), 0)) FROM Purchases";
-                long count = DbEx.ScalarLong(cmd) + 1;
-                return count.ToString();
+                return (DbEx.ScalarLong(cmd) + 1).ToString();
             }
         }
 

@@ -29,7 +29,7 @@ public static class TableRepository
                 PosX = DbEx.GetDoubleSafe(r, 3),
                 PosY = DbEx.GetDoubleSafe(r, 4),
                 Status = DbEx.GetStringSafe(r, 5),
-                AssignedUserId = r.IsDBNull(6) ? (int?)null : DbEx.GetIntSafe(r, 6),
+                AssignedUserId = r.IsDBNull(6) ? null : DbEx.GetIntSafe(r, 6),
                 AssignedUserName = DbEx.GetStringSafe(r, 7)
                 , IsVirtual = DbEx.GetLongSafe(r, 8) == 1
             });

@@ -140,9 +140,9 @@ public static class ErpApiSyncService
     private static string? ReadStr(JsonElement el, string naziv)
         => el.TryGetProperty(naziv, out var v) && v.ValueKind != JsonValueKind.Null ? v.GetString() : null;
     private static int? ReadInt(JsonElement el, string naziv)
-        => el.TryGetProperty(naziv, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : (int?)null;
+        => el.TryGetProperty(naziv, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : null;
     private static double? ReadDbl(JsonElement el, string naziv)
-        => el.TryGetProperty(naziv, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (double?)null;
+        => el.TryGetProperty(naziv, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
 
     /// <summary>Šalje neupisane račune i stornirane na ERP kao PAZAR dokument(e).</summary>
     public static int PosaljiRacune()
