@@ -77,7 +77,7 @@ public static class ErpApiSyncService
         var root = doc.RootElement;
         bool success = root.TryGetProperty("success", out var s) && s.ValueKind == JsonValueKind.True;
         string message = root.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "";
-        JsonElement? data = root.TryGetProperty("data", out var d) ? d.Clone() : (JsonElement?)null;
+        JsonElement? data = root.TryGetProperty("data", out var d) ? d.Clone() : null;
         return (success, message, data);
     }
 
@@ -113,9 +113,9 @@ public static class ErpApiSyncService
         {
             foreach (var c in dataCij.Value.EnumerateArray())
             {
-                int? sj = ReadInt(c, "sifRob");
-                if (sj == null) continue;
-                cijene[sj.Value] = (ReadDbl(c, "cijena") ?? 0, ReadDbl(c, "kolicina") ?? 0);
+                int? sifRob = ReadInt(c, "sifRob");
+                if (sifRob == null) continue;
+                cijene[sifRob.Value] = (ReadDbl(c, "cijena") ?? 0, ReadDbl(c, "kolicina") ?? 0);
             }
         }
 
@@ -148,8 +148,8 @@ public static class ErpApiSyncService
     public static int PosaljiRacune()
     {
         var prodaje = ErpSyncRepository.GetUnsyncedSales(200).Where(s => s.Lines.Count > 0).ToList();
-        var stornoi = ErpSyncRepository.GetUnsyncedStornos(200).Where(s => s.Lines.Count > 0).ToList();
-        if (prodaje.Count == 0 && stornoi.Count == 0) return 0;
+        var storna = ErpSyncRepository.GetUnsyncedStornos(200).Where(s => s.Lines.Count > 0).ToList();
+        if (prodaje.Count == 0 && storna.Count == 0) return 0;
 
         double defaultPdv = CompanyRepository.Get().DefaultVatRate;
         var poArtiklu = new Dictionary<int, (double kol, double cijena)>();
@@ -173,7 +173,7 @@ public static class ErpApiSyncService
             }
         }
         foreach (var s in prodaje) Agregiraj(s, 1);
-        foreach (var s in stornoi) Agregiraj(s, 1);
+        foreach (var s in storna) Agregiraj(s, 1);
 
         var stavke = poArtiklu.Select(kv => new { sifRob = kv.Key, kolicina = kv.Value.kol, cijenaRob = kv.Value.cijena }).ToList();
 
@@ -192,8 +192,8 @@ public static class ErpApiSyncService
 
         // tek kad je server potvrdio, označi račune kao poslane
         foreach (var s in prodaje) ErpSyncRepository.MarkSynced(s.PaymentId);
-        foreach (var s in stornoi) ErpSyncRepository.MarkStornoSynced(s.PaymentId);
-        return prodaje.Count + stornoi.Count;
+        foreach (var s in storna) ErpSyncRepository.MarkStornoSynced(s.PaymentId);
+        return prodaje.Count + storna.Count;
     }
 
     public static int BrojNeposlanih() => ErpSyncRepository.CountUnsynced();

@@ -83,7 +83,6 @@ public static class ErpArticleImport
         var postojeca = CategoryRepository.GetAll().FirstOrDefault(k =>
             k.Name.Trim().Equals(naziv, StringComparison.OrdinalIgnoreCase));
         if (postojeca != null) return postojeca.CategoryId;
-        int novaId = CategoryRepository.Add(naziv);
-        return novaId;
+        return CategoryRepository.Add(naziv);
     }
 }

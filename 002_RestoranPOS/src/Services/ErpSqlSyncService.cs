@@ -8,7 +8,7 @@ namespace RestoranPOS.Services
 {
     public static class ErpSqlSyncService
     {
-        static string Get(string k) => RestoranPOS.Repositories.SettingsRepository.Get(k, "");
+        static string Get(string k) => SettingsRepository.Get(k, "");
         static string SifObj => Get("sql_sifobj");
 
         static string ConnectionString()

@@ -96,7 +96,7 @@ public static class KitchenPrintService
         if (items.Count == 0) return errors;
         if (!force && SettingsRepository.Get("nacin_slanja_kuhinji", "NAPLATOM") == "NIKAD") return errors;
 
-        var odjeli = Repositories.MenuItemRepository.GetAll()
+        var odjeli = MenuItemRepository.GetAll()
             .ToDictionary(m => m.MenuItemId, m => m.Department);
 
         var kuhinja = items.Where(i => odjeli.TryGetValue(i.MenuItemId, out var d) && d == "Kuhinja").ToList();

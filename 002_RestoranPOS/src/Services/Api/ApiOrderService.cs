@@ -12,7 +12,7 @@ public static class ApiOrderService
     ///   - mapira sifre artikala u lokalni MenuItem (po Code, pa po imenu kao fallback),
     ///   - automatski napravi stol "Mobilni-{StolId}" ako ne postoji,
     ///   - otvori narudžbu, doda stavke i naplati je (OrderRepository.PayAndClose),
-    ///   - shows order in desktop KitchenWindow kao i desktop order.
+    ///   - šalje stavke u kuhinju/šank kao i narudžba sa kase.
     /// </summary>
     public static ApiRacunResponse CreateAndPay(ApiRacunRequest req)
     {
@@ -57,7 +57,7 @@ public static class ApiOrderService
             });
         }
 
-        // Prikaži stavke na desktop KitchenWindow-u (kao da je konobar poslao narudžbu)
+        // Stavke idu u kuhinju/šank (kao da je konobar poslao narudžbu)
         var greskeKuhinje = KitchenPrintService.SendToKitchen(stolNaziv, "Mobilna narudžba", orderItems, false);
 
         string nacin = req.Nacin switch { "Kartica" => "Kartica", "Virman" => "Virman", _ => "Gotovina" };
