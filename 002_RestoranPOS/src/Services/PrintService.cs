@@ -221,9 +221,9 @@ namespace RestoranPOS.Services
                     AddDataRow(rg, new[] { it.MenuItemName, it.Quantity.ToString(), N(bez), N(osno), stopa.ToString("0"), N(it.LineTotal) }, aligns);
                 }
                 // rastavljena suma
-                AddSumzero("Ukupna osnovica (bez PDV-a):", N(osn), rg, bgTotal);
-                AddSumzero($"PDV {stopa:0}%:", N(pdvUk), rg, bgTotal);
-                AddSumzero("UKUPNO ZA UPLATU (sa PDV-om):", N(payment.Amount) + " KM", rg, bgTotal, true);
+                AddSumRow("Ukupna osnovica (bez PDV-a):", N(osn), rg, bgTotal);
+                AddSumRow($"PDV {stopa:0}%:", N(pdvUk), rg, bgTotal);
+                AddSumRow("UKUPNO ZA UPLATU (sa PDV-om):", N(payment.Amount) + " KM", rg, bgTotal, true);
                 doc.Blocks.Add(t);
             }
             else
@@ -250,7 +250,7 @@ namespace RestoranPOS.Services
         }
 
         // Pomoćni: dodaje red sume u postojeću tabelu (colSpan 5 opis + 1 vrijednost)
-        static void AddSumzero(string label, string vrijednost, TableRowGroup rg, SolidColorBrush bg, bool istaknuto = false)
+        static void AddSumRow(string label, string vrijednost, TableRowGroup rg, SolidColorBrush bg, bool istaknuto = false)
         {
             var row = new TableRow();
             row.Cells.Add(CellOf(label, true, TextAlignment.Right, istaknuto, 9, istaknuto ? bg : null, colSpan: 5));
@@ -596,9 +596,9 @@ namespace RestoranPOS.Services
             {
                 bool isIn = m.MovementType == "Ulaz";
                 if (isIn) sumIn += m.Quantity; else sumOut += m.Quantity;
-                string doc2 = string.IsNullOrWhiteSpace(m.RefType) || m.RefId == null || m.RefId == 0
+                string documentRef = string.IsNullOrWhiteSpace(m.RefType) || m.RefId == null || m.RefId == 0
                     ? "" : (m.RefType == "Purchase" ? $"Kalk. {m.RefId}" : m.RefType == "Order" ? $"Račun {m.RefId}" : m.RefType);
-                AddDataRow(rg, new[] { rb.ToString(), m.MovementDate, m.MovementType, doc2,
+                AddDataRow(rg, new[] { rb.ToString(), m.MovementDate, m.MovementType, documentRef,
                     isIn ? Q(m.Quantity) : "", isIn ? "" : Q(m.Quantity),
                     Q(m.RunningBalance), N(m.UnitPrice), m.Note ?? "" }, aligns);
                 rb++;
