@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using RestoranPOS.Data;
+using RestoranPOS.Repositories;
 using RestoranPOS.Services;
 using RestoranPOS.Services.Api;
 
@@ -57,12 +58,11 @@ namespace RestoranPOS
             // Auto-start lokalnog API-ja za Web konobar ako je uključen u postavkama.
             try
             {
-                var q = RestoranPOS.Repositories.SettingsRepository.Get("api_enabled", "0");
-                if (q == "1")
+                if (SettingsRepository.Get("api_enabled", "0") == "1")
                 {
-                    int.TryParse(RestoranPOS.Repositories.SettingsRepository.Get("api_port", "5000"), out int port);
+                    int.TryParse(SettingsRepository.Get("api_port", "5000"), out int port);
                     if (port <= 0) port = 5000;
-                    System.Threading.Tasks.Task.Run(() => { try { RestoranPOS.Services.Api.ApiServerService.Start(port, false); } catch { } });
+                    System.Threading.Tasks.Task.Run(() => { try { ApiServerService.Start(port, false); } catch { } });
                 }
             }
             catch { }

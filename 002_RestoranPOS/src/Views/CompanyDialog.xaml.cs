@@ -56,7 +56,7 @@ namespace RestoranPOS.Views
 
         private void RefreshPrinterLists()
         {
-            List<string> printers = Services.KitchenPrintService.GetInstalledPrinters();
+            List<string> printers = KitchenPrintService.GetInstalledPrinters();
             KitchenPrinterBox.ItemsSource = printers;
             BarPrinterBox.ItemsSource = printers;
         }
@@ -339,7 +339,7 @@ namespace RestoranPOS.Views
     {
         public static readonly ImagePathConverter Instance = new();
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-            => Services.ImageService.Load(value as string);
+            => ImageService.Load(value as string);
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 

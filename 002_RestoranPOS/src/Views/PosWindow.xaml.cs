@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using RestoranPOS.Models;
 using RestoranPOS.Repositories;
 using RestoranPOS.Services;
-using MenuItemModel = RestoranPOS.Models.MenuItem;
+using MenuItem = RestoranPOS.Models.MenuItem;
 
 namespace RestoranPOS.Views;
 
@@ -71,7 +71,7 @@ public partial class PosWindow : Window
 
     private void MenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is Button btn && btn.Tag is MenuItemModel m)
+        if (sender is Button btn && btn.Tag is MenuItem m)
         {
             EnsureOrderOpen();
             OrderRepository.AddItem(_order!.OrderId, m.MenuItemId, 1, m.SellingPrice);

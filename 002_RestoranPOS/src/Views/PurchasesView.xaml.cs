@@ -333,7 +333,7 @@ namespace RestoranPOS.Views
             }
 
             var purchase = BuildPurchase();
-            bool knjigaTrgovinle = _currentItems.Any(i => i.ArticleType == "Trgovacka roba");
+            bool imaTrgovackeRobe = _currentItems.Any(i => i.ArticleType == "Trgovacka roba");
             if (_editingPurchaseId.HasValue)
             {
                 PurchaseRepository.UpdatePurchase(_editingPurchaseId.Value, purchase);
@@ -353,7 +353,7 @@ namespace RestoranPOS.Views
                 + "• Zalihe su povećane po nabavnoj cijeni (uključeni zavisni troškovi)\n"
                 + "• Nove maloprodajne cijene su upisane na artikle\n"
                 + "• Ulaz je evidentiran u knjizi zaliha";
-            if (knjigaTrgovinle) poruka += "\n• Trgovačka roba je zadužena u trgovačkoj knjizi (TKM)";
+            if (imaTrgovackeRobe) poruka += "\n• Trgovačka roba je zadužena u trgovačkoj knjizi (TKM)";
 
             MessageBox.Show(poruka, "Uspjeh", MessageBoxButton.OK, MessageBoxImage.Information);
 

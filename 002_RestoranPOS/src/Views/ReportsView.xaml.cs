@@ -170,9 +170,9 @@ namespace RestoranPOS.Views
             try
             {
                 var od = FromDate.SelectedDate ?? DateTime.Today;
-                var doza = (ToDate.SelectedDate ?? DateTime.Today).AddDays(1).AddSeconds(-1);
-                TringUredjaj.PeriodicniIzvjestaj(od, doza);
-                DeviceStatusText.Text = $"Periodični izvještaj ({od:d.M.yyyy} – {doza:d.M.yyyy}) je poslan na kasu.";
+                var doDatuma = (ToDate.SelectedDate ?? DateTime.Today).AddDays(1).AddSeconds(-1);
+                TringUredjaj.PeriodicniIzvjestaj(od, doDatuma);
+                DeviceStatusText.Text = $"Periodični izvještaj ({od:d.M.yyyy} – {doDatuma:d.M.yyyy}) je poslan na kasu.";
             }
             catch (Exception ex) { DeviceStatusText.Text = "Greška: " + ex.Message; }
         }

@@ -22,7 +22,7 @@ public partial class TakeawayWindow : Window
     }
 
     /// <summary>Otvara postojeću ponesi/dostava narudžbu (sa reda/ekrana za kuhinju) u istom, uređivom prozoru.</summary>
-    public TakeawayWindow(Models.Order existing) : this()
+    public TakeawayWindow(Order existing) : this()
     {
         _orderId = existing.OrderId;
         bool isDostava = existing.OrderType == "Dostava";
@@ -184,11 +184,11 @@ public partial class TakeawayWindow : Window
             "Potvrda naplate", MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (confirm != MessageBoxResult.Yes) return;
 
-        var insufficientTa = OrderRepository.ProveriDovoljnostZaliheZaRacun(_orderId.Value);
-        if (insufficientTa.Count > 0)
+        var shortages = OrderRepository.ProveriDovoljnostZaliheZaRacun(_orderId.Value);
+        if (shortages.Count > 0)
         {
             MessageBox.Show(
-                "Nema dovoljno na zalihi:\n\n" + string.Join("\n", insufficientTa) +
+                "Nema dovoljno na zalihi:\n\n" + string.Join("\n", shortages) +
                 "\n\nNaplata je prekinuta. Ukloni stavku, uradi popis/kalkulaciju, ili uključi 'Dozvoli da zaliha ide u minus' u Podacima firme ako želiš da ovo ne blokira prodaju.",
                 "Nedovoljno na zalihi", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
