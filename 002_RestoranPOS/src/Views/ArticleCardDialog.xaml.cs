@@ -62,8 +62,7 @@ public partial class ArticleCardDialog : Window
 
     private void Load()
     {
-        (double opening, _movements) = IngredientRepository.GetArticleCard(_article.IngredientId, From, To);
-        _opening = opening;
+        (_opening, _movements) = IngredientRepository.GetArticleCard(_article.IngredientId, From, To);
         CardGrid.ItemsSource = _movements.Select(m => new CardRow(m)).ToList();
 
         double inQty = _movements.Where(m => m.MovementType == "Ulaz").Sum(m => m.Quantity);

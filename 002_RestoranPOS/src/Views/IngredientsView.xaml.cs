@@ -183,7 +183,7 @@ public partial class IngredientsView : UserControl
 
     private void PrintCodebook_Click(object sender, RoutedEventArgs e)
     {
-        var doc = PrintService.BuildArticleCodebook(IngredientRepository.GetAll(null, null), Repositories.MenuItemRepository.GetAll());
+        var doc = PrintService.BuildArticleCodebook(IngredientRepository.GetAll(null, null), MenuItemRepository.GetAll());
         PrintPreviewWindow.Show(Window.GetWindow(this), doc, "Šifrarnik artikala");
     }
 

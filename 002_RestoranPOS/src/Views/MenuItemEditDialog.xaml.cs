@@ -44,7 +44,7 @@ public partial class MenuItemEditDialog : Window
         CategoryBox.SelectedItem = cats.FirstOrDefault(c => c.CategoryId == item.CategoryId);
 
         SelectCombo(DepartmentBox, item.Department);
-        ItemTypeBox.SelectedIndex = item.IsTradeGood == true ? 1 : 0;
+        ItemTypeBox.SelectedIndex = item.IsTradeGood ? 1 : 0;
 
         _imageFileName = item.ImagePath;
         UseImageCheck.IsChecked = item.HasImage;

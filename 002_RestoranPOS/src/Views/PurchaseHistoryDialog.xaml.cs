@@ -12,7 +12,7 @@ namespace RestoranPOS.Views
     {
         private List<Purchase> _all = new List<Purchase>();
 
-        /// <summary>Postavlja se kada klik na "Izmijeni" — pozivnom return DialogResult=true.</summary>
+        /// <summary>Postavlja se klikom na "Izmijeni"; tada je DialogResult=true.</summary>
         public Purchase PurchaseToEdit { get; private set; }
 
         public PurchaseHistoryDialog()
