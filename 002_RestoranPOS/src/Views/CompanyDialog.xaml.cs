@@ -193,7 +193,7 @@ namespace RestoranPOS.Views
             string? zadnjaGreska = null;
             foreach (var f in failed)
             {
-                (bool ok, _, string poruka) = PaymentRepository.RetryFiscal(f.PaymentId);
+                (bool ok, _, string? poruka) = PaymentRepository.RetryFiscal(f.PaymentId);
                 if (ok) uspjesno++;
                 else { ostalo++; zadnjaGreska = poruka; }
             }

@@ -61,7 +61,7 @@ public static class ApiOrderService
         var greskeKuhinje = KitchenPrintService.SendToKitchen(stolNaziv, "Mobilna narudžba", orderItems, false);
 
         string nacin = req.Nacin switch { "Kartica" => "Kartica", "Virman" => "Virman", _ => "Gotovina" };
-        (bool ok, string fiskalniBroj, string fiskalnaGreska) = OrderRepository.PayAndClose(orderId, nacin);
+        (bool ok, string? fiskalniBroj, string? fiskalnaGreska) = OrderRepository.PayAndClose(orderId, nacin);
 
         return new ApiRacunResponse
         {
