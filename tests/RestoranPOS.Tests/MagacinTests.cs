@@ -104,6 +104,12 @@ public class MagacinTests : TestBaza
         a = IngredientRepository.GetById(pivo)!;
         Assert.Equal((10.0, 1.0, 1.17), (a.CurrentStock, a.AvgPurchasePrice, Math.Round(a.MpPrice, 6)));
         Assert.Equal(10 * 1.17, TkmRepository.GetEntries(Jucer, Danas).Sum(t => t.DebitMp), 6);
+
+        // Ulaz na zalihu u minusu: prosječna cijena je cijena nove nabavke.
+        IngredientRepository.AdjustStock(pivo, -5, "minus");
+        Kalkulacija(Danas, ("TR002", 10, 3.0, 0));
+        a = IngredientRepository.GetById(pivo)!;
+        Assert.Equal((5.0, 3.0), (a.CurrentStock, a.AvgPurchasePrice));
     }
 
     [Fact]

@@ -128,10 +128,12 @@ public static class IngredientRepository
             oldPrice = DbEx.GetDoubleSafe(r, 1);
         }
 
-        double oldValue = oldStock * oldPrice;
+        // Zaliha u minusu je već prodata po staroj cijeni: u prosjek ulazi samo zaliha iznad nule.
+        double oldValue = Math.Max(oldStock, 0) * oldPrice;
         double newValue = quantity * unitPrice;
         double newTotal = oldStock + quantity;
-        double newAvgPrice = newTotal == 0 ? 0 : (oldValue + newValue) / newTotal;
+        double valuedQty = Math.Max(oldStock, 0) + quantity;
+        double newAvgPrice = valuedQty == 0 ? 0 : (oldValue + newValue) / valuedQty;
 
         using (var cmd = conn.CreateCommand())
         {
