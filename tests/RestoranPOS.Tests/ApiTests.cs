@@ -83,6 +83,9 @@ public class ApiTests : TestBaza, IDisposable
         Assert.False(los.Uspjeh);
         Assert.Contains("X999", los.Poruka);
         Assert.Single(PaymentRepository.GetForPeriod(Danas, Danas));
+        // Odbijen račun za novi sto ne ostavlja taj sto u bazi.
+        Assert.False(Post<ApiRacunResponse>("api/racun", new { stolId = 8, stavke = new[] { new { sifra = "X999", kolicina = 1 } } }).Uspjeh);
+        Assert.DoesNotContain(TableRepository.GetAll(true), t => t.Name == "Mobilni-8");
 
         // Popust stavke i popust računa (%) se naplaćuju kao na računu sa telefona.
         var popust = Post<ApiRacunResponse>("api/racun", new { stolId = 7, popustProc = 10, stavke = new[] { new { sifra = "TR001", kolicina = 2, popust = 20 } } });

@@ -20,7 +20,6 @@ public static class ApiOrderService
 
         var postojeci = TableRepository.GetAll(false).FirstOrDefault(t =>
             string.Equals(t.Name, stolNaziv, StringComparison.OrdinalIgnoreCase));
-        int stolDbId = postojeci?.TableId ?? TableRepository.Add(new RestaurantTable { Name = stolNaziv, Capacity = 4 });
 
         var menu = MenuItemRepository.GetAll();
 
@@ -45,6 +44,7 @@ public static class ApiOrderService
         if (nepoznato.Count > 0)
             return new ApiRacunResponse { Uspjeh = false, Poruka = "Artikal(i) nisu nađeni u RestoranPOS šifarniku (provjeri sinhronizaciju): " + string.Join(", ", nepoznato) };
 
+        int stolDbId = postojeci?.TableId ?? TableRepository.Add(new RestaurantTable { Name = stolNaziv, Capacity = 4 });
         int orderId = OrderRepository.OpenOrder(stolDbId, null);
         var orderItems = new List<OrderItem>();
         foreach (var (mi, qty, cijena) in mapirano)
