@@ -59,7 +59,9 @@ public partial class IngredientEditDialog : Window
 
     private static double Num(string? text, double fallback = 0)
     {
-        text = (text ?? "").Trim().Replace(',', '.');
+        text = (text ?? "").Trim();
+        // Zarez iza tačke je decimalni, a tačka razdvaja hiljade (1.234,56).
+        if (text.LastIndexOf(',') > text.LastIndexOf('.')) text = text.Replace(".", "").Replace(',', '.');
         return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? v : fallback;
     }
 

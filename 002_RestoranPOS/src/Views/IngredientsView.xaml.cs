@@ -63,7 +63,12 @@ public partial class IngredientsView : UserControl
     }
 
     private static bool TryNum(string? text, out double value)
-        => double.TryParse((text ?? "").Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+    {
+        text = (text ?? "").Trim();
+        // Zarez iza tačke je decimalni, a tačka razdvaja hiljade (1.234,56).
+        if (text.LastIndexOf(',') > text.LastIndexOf('.')) text = text.Replace(".", "").Replace(',', '.');
+        return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+    }
 
     private void AddButton_Click(object sender, RoutedEventArgs e)
     {

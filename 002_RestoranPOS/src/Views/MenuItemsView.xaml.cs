@@ -119,7 +119,7 @@ namespace RestoranPOS.Views
                 return;
             }
 
-            if (!double.TryParse(NewItemPrice.Text, out var price) || price < 0)
+            if (!double.TryParse(NewItemPrice.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var price) || price < 0)
             {
                 MessageBox.Show("Unesite ispravnu prodajnu cijenu.", "Greška", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

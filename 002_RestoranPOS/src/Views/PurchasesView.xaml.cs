@@ -16,11 +16,15 @@ namespace RestoranPOS.Views
         private readonly ObservableCollection<PurchaseItem> _currentItems = new();
         private bool _updatingFields = false;
 
-        // Brojevi se čitaju sa decimalnom tačkom ili zarezom, nezavisno od jezika sistema.
+        // Brojevi se čitaju sa decimalnom tačkom ili zarezom, nezavisno od jezika sistema;
+        // zarez iza tačke je decimalni, a tačka razdvaja hiljade (1.234,56).
 
         private static bool TryNum(string? text, out double value)
-            => double.TryParse((text ?? "").Trim().Replace(',', '.'),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+        {
+            text = (text ?? "").Trim();
+            if (text.LastIndexOf(',') > text.LastIndexOf('.')) text = text.Replace(".", "").Replace(',', '.');
+            return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+        }
 
         private static double Num(string? text) => TryNum(text, out var v) ? v : 0;
 

@@ -18,7 +18,9 @@ public partial class TkmEntryDialog : Window
 
     private static double Num(string? text)
     {
-        text = (text ?? "").Trim().Replace(',', '.');
+        text = (text ?? "").Trim();
+        // Zarez iza tačke je decimalni, a tačka razdvaja hiljade (1.234,56).
+        if (text.LastIndexOf(',') > text.LastIndexOf('.')) text = text.Replace(".", "").Replace(',', '.');
         return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
     }
 
