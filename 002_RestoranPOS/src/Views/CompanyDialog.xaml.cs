@@ -104,6 +104,7 @@ namespace RestoranPOS.Views
                 if (!int.TryParse(ApiPortBox.Text.Trim(), out int port) || port <= 0 || port > 65535)
                 {
                     MessageBox.Show("Unesite ispravan broj porta (1-65535).", "Greška", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    RefreshApiStatus();
                     return;
                 }
                 var (ok, msg) = ApiServerService.Start(port, true);

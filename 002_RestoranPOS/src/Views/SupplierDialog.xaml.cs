@@ -82,10 +82,14 @@ namespace RestoranPOS.Views
                 ResetForm();
                 Load();
             }
-            catch
+            catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT: vezane prijemnice
             {
                 MessageBox.Show("Firma se ne može obrisati jer je vezana za postojeće prijemnice.", "Nije moguće",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Greška pri brisanju: " + ex.Message, "Greška", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
