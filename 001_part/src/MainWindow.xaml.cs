@@ -148,7 +148,7 @@ namespace KasaUpdater
             }
             Log($"Lokalna verzija: {lokalna}");
 
-            if (ApiKljuc.StartsWith("UPIŠI", StringComparison.OrdinalIgnoreCase))
+            if (ApiKljuc.StartsWith("UPIŠI", StringComparison.OrdinalIgnoreCase) || ApiKljuc == "YOUR_API_KEY")
                 Log("UPOZORENJE — API ključ je još uvijek zamjenski tekst iz koda. Server će skoro sigurno odbiti zahtjev (success=false). Upiši pravi ključ prije builda.");
 
             // 2. Pitaj server
